@@ -1,0 +1,28 @@
+using System;
+using System.Net;
+
+namespace TorleNix {
+    // One probe of the server's /health endpoint.
+    sealed class HealthSnapshot {
+        public bool Ok;
+        public bool Timeout;
+
+        public static HealthSnapshot Take(int port, int timeoutMs = 1500) {
+            HealthSnapshot snapshot = new HealthSnapshot();
+            try {
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(
+                    "http://127.0.0.1:" + port + "/health");
+                request.Timeout = timeoutMs;
+                request.ReadWriteTimeout = timeoutMs;
+                request.Proxy = null;
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) {
+                    snapshot.Ok = response.StatusCode == HttpStatusCode.OK;
+                }
+            } catch (WebException ex) {
+                snapshot.Timeout = ex.Status == WebExceptionStatus.Timeout;
+            } catch (Exception) {
+            }
+            return snapshot;
+        }
+    }
+}
