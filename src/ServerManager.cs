@@ -107,6 +107,7 @@ namespace TorleNix {
                         _lastError = "服务进程已退出（退出码 " + code + "）。请查看日志。";
                         if ((DateTime.UtcNow - _lastCrashReport).TotalSeconds > 60) {
                             _lastCrashReport = DateTime.UtcNow;
+                            AppLog.Write(_lastError);
                         }
                         _state = ServerState.Error;
                         return _state;

@@ -5,15 +5,9 @@ using Xunit;
 
 namespace TorleNix.Tests {
     public class SelfUpdateTests {
-        private static string TempDir() {
-            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         [Fact]
         public void StagedUpdateReplacesTheTargetOnceTheOldProcessHasExited() {
-            string dir = TempDir();
+            string dir = Stubs.TempDir();
             string staged = Path.Combine(dir, ".TorleNix.update.exe");
             string target = Path.Combine(dir, "tray.bin");
             File.WriteAllText(staged, "new");
@@ -36,7 +30,7 @@ namespace TorleNix.Tests {
             Assert.False(TraySelfUpdate.TryRelocate(out message));
             Assert.Equal("", message);
             ServerInfo info = new ServerInfo();
-            info.PackageDir = TempDir();
+            info.PackageDir = Stubs.TempDir();
             Assert.False(TraySelfUpdate.TryApplyUpdate(info, false, out message));
             Directory.CreateDirectory(Path.Combine(info.PackageDir, "dist"));
             File.WriteAllText(Path.Combine(info.PackageDir, "dist", "TorleNix.exe"), "other build");

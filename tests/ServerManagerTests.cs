@@ -85,6 +85,8 @@ namespace TorleNix.Tests {
             manager.Start();
             Assert.Equal(ServerState.Error, WaitFor(manager, config, ServerState.Error));
             Assert.Contains("退出码 1", manager.LastError);
+            Assert.Contains(manager.LastError, File.ReadAllText(Path.Combine(Paths.LogDir,
+                "tray-" + DateTime.Now.ToString("yyyyMMdd") + ".log")));
             Assert.Contains("cannot read config file", manager.Tail);
         }
 
@@ -93,8 +95,7 @@ namespace TorleNix.Tests {
             string path = Environment.GetEnvironmentVariable("PATH");
             string prefix = Environment.GetEnvironmentVariable("NPM_CONFIG_PREFIX");
             try {
-                Environment.SetEnvironmentVariable("NPM_CONFIG_PREFIX", Path.Combine(Path.GetTempPath(),
-                    "torlenix-empty-" + Guid.NewGuid().ToString("N")));
+                Environment.SetEnvironmentVariable("NPM_CONFIG_PREFIX", Stubs.TempDir());
                 TrayException noPackage = Assert.Throws<TrayException>(() => new ServerManager(Config()).Start());
                 Assert.Contains("npm install -g @elvarix/mcp", noPackage.Message);
                 Environment.SetEnvironmentVariable("PATH", path.Substring(path.IndexOf(Path.PathSeparator) + 1));

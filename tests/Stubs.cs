@@ -15,8 +15,7 @@ namespace TorleNix.Tests {
             }
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + Path.PathSeparator +
                 Environment.GetEnvironmentVariable("PATH"));
-            string prefix = Path.Combine(Path.GetTempPath(), "torlenix-npm-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("NPM_CONFIG_PREFIX", prefix);
+            Environment.SetEnvironmentVariable("NPM_CONFIG_PREFIX", TempDir());
             int code;
             string output = ProcessRunner.Run("npm", "install -g --install-links " +
                 ProcessRunner.Quote(Path.Combine(Root, "stubs", "elvarix-mcp")), 120000, out code);
@@ -32,6 +31,12 @@ namespace TorleNix.Tests {
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        public static string TempDir() {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            return dir;
         }
 
         private static string FindRoot() {

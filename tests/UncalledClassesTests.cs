@@ -10,15 +10,9 @@ using Xunit;
 namespace TorleNix.Tests {
     // DownloadVerifier, CodeSignature and PackageDirLock, which the tray does not call.
     public class UncalledClassesTests {
-        private static string TempDir() {
-            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         [Fact]
         public void NodeZipIsCheckedAgainstTheMirrorsShasums() {
-            string zip = Path.Combine(TempDir(), "node-v24.4.0-win-x64.zip");
+            string zip = Path.Combine(Stubs.TempDir(), "node-v24.4.0-win-x64.zip");
             File.WriteAllText(zip, "node zip");
             string expected = DownloadVerifier.Sha256(zip);
             int port = Stubs.FreePort();
@@ -62,7 +56,7 @@ namespace TorleNix.Tests {
 
         [Fact]
         public void SignatureIsVerifiedWithItsSignerAndChangesAreCaught() {
-            string dir = TempDir();
+            string dir = Stubs.TempDir();
             Func<string, string> at = name => ProcessRunner.Quote(Path.Combine(dir, name));
             Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj \"/CN=TorleNix Test CA\" -keyout " + at("ca.key") +
                 " -out " + at("ca.pem") + " -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign");
@@ -98,7 +92,7 @@ namespace TorleNix.Tests {
 
         [Fact]
         public void ProbedFolderStaysAndALeftoverProbeIsMovedBack() {
-            string dir = TempDir();
+            string dir = Stubs.TempDir();
             File.WriteAllText(Path.Combine(dir, "index.js"), "");
             Assert.False(PackageDirLock.IsBusy(dir));
             Assert.True(PackageDirLock.WaitFree(dir, 0));
@@ -112,7 +106,7 @@ namespace TorleNix.Tests {
         [Fact]
         public void ProcessHoldingTheFolderIsFoundDescribedAndEnded() {
             Stubs.OnPath();
-            string dir = TempDir();
+            string dir = Stubs.TempDir();
             File.WriteAllText(Path.Combine(dir, "server.log"), "");
             Assert.Empty(PackageDirLock.Find(dir));
             Assert.Equal("（未发现可疑进程）", PackageDirLock.DescribeOneLine(new List<LockHolder>()));
