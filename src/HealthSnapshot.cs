@@ -7,13 +7,13 @@ namespace TorleNix {
         public bool Ok;
         public bool Timeout;
 
-        public static HealthSnapshot Take(int port, int timeoutMs = 1500) {
+        public static HealthSnapshot Take(int port) {
             HealthSnapshot snapshot = new HealthSnapshot();
             try {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(
                     "http://127.0.0.1:" + port + "/health");
-                request.Timeout = timeoutMs;
-                request.ReadWriteTimeout = timeoutMs;
+                request.Timeout = 1500;
+                request.ReadWriteTimeout = 1500;
                 request.Proxy = null;
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) {
                     snapshot.Ok = response.StatusCode == HttpStatusCode.OK;

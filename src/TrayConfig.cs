@@ -8,7 +8,7 @@ namespace TorleNix {
         public int Port = 3000;
         public string ConfigFile;
 
-        public static string FilePath { get { return Path.Combine(Paths.DataDir, "tray.conf"); } }
+        private static string FilePath { get { return Path.Combine(Paths.DataDir, "tray.conf"); } }
 
         public static TrayConfig Load() {
             TrayConfig config = new TrayConfig();
