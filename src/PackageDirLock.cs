@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace TorleNix
@@ -197,8 +198,8 @@ namespace TorleNix
                 "try { $procs = @(Get-CimInstance Win32_Process -ErrorAction Stop) } catch { exit 4 }\n" +
                 "foreach ($p in $procs) {\n" +
                 "  if ($p.ProcessId -eq $self) { continue }\n" +
-                "  $exeHit = $p.ExecutablePath -and $p.ExecutablePath.StartsWith($d, [StringComparison]::OrdinalIgnoreCase)\n" +
-                "  $cmdHit = $p.CommandLine -and $p.CommandLine.IndexOf($d, [StringComparison]::OrdinalIgnoreCase) -ge 0\n" +
+                "  $exeHit = $p.ExecutablePath -and $p.ExecutablePath.StartsWith($d + '\\', [StringComparison]::OrdinalIgnoreCase)\n" +
+                "  $cmdHit = $p.CommandLine -and $p.CommandLine -match ([regex]::Escape($d) + '([\\\\/\",\\s]|$)')\n" +
                 "  if ($exeHit -or $cmdHit) { '{0}|{1}|{2}' -f $p.ProcessId, $p.Name, $p.ExecutablePath }\n" +
                 "}\n";
 
@@ -276,8 +277,8 @@ namespace TorleNix
             {
                 string line = lines[li].Trim();
                 if (line.Length == 0) continue;
-                // 大小写不敏感匹配包目录
-                if (line.IndexOf(packageDir, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                // 大小写不敏感匹配包目录，其后须是分隔符或行尾，免得把同名前缀的兄弟目录算进来
+                if (!Regex.IsMatch(line, Regex.Escape(packageDir.TrimEnd('\\', '/')) + @"([\\/"",\s]|$)", RegexOptions.IgnoreCase)) continue;
                 string[] parts = line.Split(new[] { ',' });
                 int pid;
                 // This relies on wmic's CSV columns coming out sorted by name (Node, CommandLine,

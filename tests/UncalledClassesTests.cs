@@ -108,11 +108,16 @@ namespace TorleNix.Tests {
             Stubs.OnPath();
             string dir = Stubs.TempDir();
             File.WriteAllText(Path.Combine(dir, "server.log"), "");
-            Assert.Empty(PackageDirLock.Find(dir));
-            Assert.Equal("（未发现可疑进程）", PackageDirLock.DescribeOneLine(new List<LockHolder>()));
-            Process holder = Process.Start(new ProcessStartInfo("tail", "-f " + Path.Combine(dir, "server.log")) {
+            Directory.CreateDirectory(dir + "-old");
+            File.WriteAllText(Path.Combine(dir + "-old", "server.log"), "");
+            Process sibling = Process.Start(new ProcessStartInfo("tail", "-f " + Path.Combine(dir + "-old", "server.log")) {
                 UseShellExecute = false });
+            Process holder = null;
             try {
+                Assert.Empty(PackageDirLock.Find(dir));
+                Assert.Equal("（未发现可疑进程）", PackageDirLock.DescribeOneLine(new List<LockHolder>()));
+                holder = Process.Start(new ProcessStartInfo("tail", "-f " + Path.Combine(dir, "server.log")) {
+                    UseShellExecute = false });
                 List<LockHolder> found = PackageDirLock.Find(dir);
                 Assert.Single(found);
                 Assert.Equal(holder.Id, found[0].Pid);
@@ -121,7 +126,8 @@ namespace TorleNix.Tests {
                 Assert.Equal(1, PackageDirLock.Kill(found));
                 Assert.True(holder.WaitForExit(5000));
             } finally {
-                if (!holder.HasExited) {
+                sibling.Kill();
+                if (holder != null && !holder.HasExited) {
                     holder.Kill();
                 }
             }
