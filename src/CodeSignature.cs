@@ -110,15 +110,16 @@ namespace TorleNix
             }
         }
 
-        /// <summary>校验文件是否由预期主体签发（主体里包含给定关键词）。</summary>
+        /// <summary>校验文件是否由预期主体签发（主体里某一项，如 CN、O，整项等于给定关键词）。</summary>
         public static bool VerifyBy(string filePath, string subjectKeyword, out string signer, out string error)
         {
             if (!Verify(filePath, out signer, out error)) return false;
             // An empty keyword turns VerifyBy into a plain Verify.
             if (string.IsNullOrEmpty(subjectKeyword)) return true; // 只校签名，不校主体
-            // This is a substring match, not an exact subject match. A keyword "Foo" also accepts
-            // "CN=Foobar Ltd".
-            if (string.IsNullOrEmpty(signer) || signer.IndexOf(subjectKeyword, StringComparison.OrdinalIgnoreCase) < 0)
+            // The keyword must equal a whole value of the subject, so "Foo" does not accept "CN=Foobar Ltd".
+            if (string.IsNullOrEmpty(signer) || !Array.Exists(new X500DistinguishedName(signer).Decode(
+                    X500DistinguishedNameFlags.UseNewLines | X500DistinguishedNameFlags.DoNotUseQuotes).Split('\n'),
+                    rdn => string.Equals(rdn.Substring(rdn.IndexOf('=') + 1).Trim(), subjectKeyword, StringComparison.OrdinalIgnoreCase)))
             {
                 error = "签名主体不是 " + subjectKeyword + "（实际：" + (signer ?? "未知") + "）";
                 return false;
@@ -162,9 +163,10 @@ namespace TorleNix
                 int result = WinVerifyTrust(IntPtr.Zero, ActionGenericVerifyV2, dataPtr);
 
                 // 再来一次 Close，释放 wintrust_data 里留着的 stateData
+                data = (WINTRUST_DATA)Marshal.PtrToStructure(dataPtr, typeof(WINTRUST_DATA));
                 data.dwStateAction = (int)WinTrustDataStateAction.Close;
-                // The Close call must reuse the same struct, because hWVTStateData is still set by
-                // the Verify call. Its result is ignored so that it cannot overwrite the verify
+                // The Close call must reuse the struct read back above, because the Verify call set
+                // hWVTStateData there. Its result is ignored so that it cannot overwrite the verify
                 // result.
                 Marshal.StructureToPtr(data, dataPtr, false);
                 WinVerifyTrust(IntPtr.Zero, ActionGenericVerifyV2, dataPtr);

@@ -75,7 +75,8 @@ namespace TorleNix.Tests {
                 string signer, error;
                 Assert.True(CodeSignature.Verify(signed, out signer, out error), error);
                 Assert.Contains("CN=TorleNix Test Signer", signer);
-                Assert.True(CodeSignature.VerifyBy(signed, "TorleNix Test", out signer, out error));
+                Assert.True(CodeSignature.VerifyBy(signed, "TorleNix Test Signer", out signer, out error));
+                Assert.False(CodeSignature.VerifyBy(signed, "TorleNix Test", out signer, out error));
                 Assert.False(CodeSignature.VerifyBy(signed, "Another Publisher", out signer, out error));
                 Assert.StartsWith("签名主体不是 Another Publisher", error);
                 Assert.False(CodeSignature.Verify(plain, out signer, out error));
