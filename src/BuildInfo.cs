@@ -1,0 +1,6 @@
+namespace TorleNix {
+
+    internal static class BuildInfo {
+        internal const string TrayVersion = "1.12.7";
+    }
+}
