@@ -9,13 +9,13 @@ using System.Threading;
 namespace TorleNix {
     // Owns the elvarix-mcp node process lifecycle.
     sealed class ServerManager : IDisposable {
+        private readonly TrayConfig _config;
+        private Process _process;
+        private StreamWriter _logWriter;
         /// <summary>
         /// Read and written from the UI thread and from the stop/restart worker threads, so each
         /// access is one volatile read or write.
         /// </summary>
-        private readonly TrayConfig _config;
-        private Process _process;
-        private StreamWriter _logWriter;
         private volatile ServerState _state;
         /// <summary>
         /// Marks a deliberate stop so Refresh does not report a non-zero exit as a crash.
@@ -103,8 +103,7 @@ namespace TorleNix {
                     // The code is read twice because each HasExited or ExitCode call may throw;
                     // the catch then falls through to Stopped.
                     if (p.HasExited && p.ExitCode != 0 && !_stopRequested) {
-                        int code = p.ExitCode;
-                        _lastError = "服务进程已退出（退出码 " + code + "）。请查看日志。";
+                        _lastError = "服务进程已退出（退出码 " + p.ExitCode + "）。请查看日志。";
                         if ((DateTime.UtcNow - _lastCrashReport).TotalSeconds > 60) {
                             _lastCrashReport = DateTime.UtcNow;
                             AppLog.Write(_lastError);
@@ -264,7 +263,7 @@ namespace TorleNix {
         private void RestartWorker() {
             StopWorker();
             try {
-                System.Threading.Thread.Sleep(800);
+                Thread.Sleep(800);
                 Start();
             } catch (Exception ex) {
                 AppLog.Write("重启服务失败: " + ex.Message);
@@ -328,7 +327,7 @@ namespace TorleNix {
                 if (!running) {
                     return;
                 }
-                System.Threading.Thread.Sleep(300);
+                Thread.Sleep(300);
             }
         }
 
@@ -460,7 +459,7 @@ namespace TorleNix {
                 } catch {
                     return true;
                 }
-                System.Threading.Thread.Sleep(200);
+                Thread.Sleep(200);
             }
             return false;
         }
