@@ -82,10 +82,9 @@ namespace TorleNix
                 // "未签名".
                 X509Certificate cert = X509Certificate.CreateFromSignedFile(filePath);
                 if (cert == null) { error = "未签名"; return false; }
-                var c2 = new X509Certificate2(cert);
                 // The subject is captured before the trust check, so signer can be non-null even
                 // when Verify returns false.
-                signer = c2.Subject;
+                signer = new X509Certificate2(cert).Subject;
             }
             catch (Exception)
             {
